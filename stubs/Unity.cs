@@ -60,8 +60,15 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name;
+        string objectName;
         internal bool destroyed;
+
+        // a component's name is its game object's
+        public string name
+        {
+            get { return this is Component c ? c.gameObject.name : objectName; }
+            set { if (this is Component c) c.gameObject.name = value; else objectName = value; }
+        }
 
         public static implicit operator bool(Object o) { return o is object && !o.destroyed; }
 
