@@ -11,7 +11,7 @@ using System.Globalization;
 
 namespace DeliveryItemChain
 {
-    public sealed class Chain
+    public sealed partial class Chain
     {
         /// <summary>
         /// Limits[i] is the stock limit of Items[i], and 0 means no limit; the two arrays must stay

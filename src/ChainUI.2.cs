@@ -8,7 +8,7 @@ using Button = UnityEngine.UI.Button;
 
 namespace DeliveryItemChain;
 
-public static class ChainUI
+public static partial class ChainUI
 {
     private static readonly Color Ink = new Color32(0xe8, 0xf6, 0xfc, 0xff);
     private static readonly Color Soft = new Color32(0xb0, 0xd0, 0xdc, 0xff);

@@ -18,7 +18,7 @@ using UnityEngine.UI;
 
 namespace DeliveryItemChain
 {
-    public static class ChainUI
+    public static partial class ChainUI
     {
         /// <summary>
         /// Palette for the picker and openers; Glass below packs button states in the order Style

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 namespace DeliveryItemChain
 {
     // rebuilds each chain's slots after every traffic refresh
-    public static class Pairing
+    public static partial class Pairing
     {
         // sand, never chained
         public const int Sand = 1099;

@@ -12,7 +12,7 @@ using System.Reflection;
 
 namespace DeliveryItemChain
 {
-    public static class Patches
+    public static partial class Patches
     {
         // each tick sets the gene phase and swaps in the next chain slot
         [HarmonyPrefix, HarmonyPatch(typeof(DispenserComponent), "InternalTick")]

@@ -16,7 +16,7 @@ namespace DeliveryItemChain
     [BepInPlugin(Guid, "BUG_DeliveryItemChain", "1.0.5")]
     [BepInDependency("crecheng.DSPModSave")]
     [BepInDependency("Appun.DSP.plugin.MultiDistributor", BepInDependency.DependencyFlags.SoftDependency)]
-    public class Plugin : BaseUnityPlugin, IModCanSave
+    public partial class Plugin : BaseUnityPlugin, IModCanSave
     {
         public const string Guid = "bug.dsp.deliveryitemchain";
         static bool refreshPending;

@@ -8,7 +8,7 @@
 namespace DeliveryItemChain
 {
     // swaps one chain slot at a time into a dispenser for its tick; state is per thread
-    public static class Rotation
+    public static partial class Rotation
     {
         // planet factory of the current tick on this thread
         [System.ThreadStatic]

@@ -7,7 +7,7 @@ using System;
 namespace DeliveryItemChain
 {
     // one chain item's own pair list, swapped into the dispenser for its turn
-    public sealed class Slot
+    public sealed partial class Slot
     {
         public int Item;
         public SupplyDemandPair[] Pairs = new SupplyDemandPair[8];

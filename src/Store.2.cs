@@ -5,7 +5,7 @@ using System.IO;
 namespace DeliveryItemChain
 {
     // One chain per dispenser, keyed by planet and dispenser id.
-    public static class Store
+    public static partial class Store
     {
         // Readers take the current dictionary as it is; writers replace the whole dictionary under
         // the lock instead of mutating the one being read.

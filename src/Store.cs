@@ -10,7 +10,7 @@ using System.IO;
 namespace DeliveryItemChain
 {
     // copy-on-write map: readers take the current reference, writers swap in a new one under the lock
-    public static class Store
+    public static partial class Store
     {
         static readonly object gate = new object();
         static volatile Dictionary<long, Chain> map = new Dictionary<long, Chain>();

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace DeliveryItemChain
 {
     // An ordered list of item types, each with an optional storage limit (0 means no limit).
-    public sealed class Chain
+    public sealed partial class Chain
     {
         /// <summary>
         /// Items and Limits run in parallel: Limits[i] belongs to Items[i], so every change keeps
@@ -179,7 +179,7 @@ namespace DeliveryItemChain
     }
 
     // The delivery pairs of one chain item, swapped into the dispenser while that item is live.
-    public sealed class Slot
+    public sealed partial class Slot
     {
         public int Item;
         public int Count;

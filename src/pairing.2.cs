@@ -6,7 +6,7 @@ namespace DeliveryItemChain
     // Converts each chain into delivery pairs and installs them where the game looks: the
     // dispenser's own filter first, every other item into its Slot. Called as a postfix on
     // RefreshDispenserTraffic.
-    public static class Pairing
+    public static partial class Pairing
     {
         // Sand is never part of a chain.
         public const int Sand = 1099;

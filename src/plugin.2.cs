@@ -12,7 +12,7 @@ namespace DeliveryItemChain
     [BepInDependency("crecheng.DSPModSave", BepInDependency.DependencyFlags.HardDependency)]
     // Optional: when present, chain items count as matching filters in its FiltersMatch.
     [BepInDependency("Appun.DSP.plugin.MultiDistributor", BepInDependency.DependencyFlags.SoftDependency)]
-    public class Plugin : BaseUnityPlugin, crecheng.DSPModSave.IModCanSave
+    public partial class Plugin : BaseUnityPlugin, crecheng.DSPModSave.IModCanSave
     {
         public const string Guid = "bug.dsp.deliveryitemchain";
 
@@ -81,7 +81,7 @@ namespace DeliveryItemChain
     }
 
     // The game's own hooks.
-    public static class Patches
+    public static partial class Patches
     {
         // ---- round robin over a chain's slots ----------------------------------------------------
         [HarmonyPatch(typeof(DispenserComponent), "InternalTick")]

@@ -3,7 +3,7 @@ namespace DeliveryItemChain
     // Every item in a chain is given to a dispenser one at a time: the slot in use swaps its
     // pairs into the fields the game reads, and the dispenser's own fields are put back
     // afterwards, so to the game every tick is just a tick with a different filter.
-    public static class Rotation
+    public static partial class Rotation
     {
         // The factory being ticked, and the dispenser's own fields to put back afterwards, kept
         // per thread.
