@@ -281,8 +281,8 @@ public static partial class ChainUI
         foreach (var p in LDB.items.dataArray)
         {
             // GridIndex reads as page * 1000 + row * 100 + column, so 1203 is page 1, row 2,
-            // column 3. Items below 1101, item 1099 and locked items are left out.
-            if (p == null || p.GridIndex < 1101 || p.ID == 1099 || !hist.ItemUnlocked(p.ID)) continue;
+            // column 3. Items below 1101, sand and locked items are left out.
+            if (p == null || p.GridIndex < 1101 || p.ID == Pairing.Sand || !hist.ItemUnlocked(p.ID)) continue;
             var key = p.GridIndex / 1000;
             if (!pages.TryGetValue(key, out var list)) pages[key] = list = new List<ItemProto>();
             list.Add(p);
@@ -424,7 +424,7 @@ public static partial class ChainUI
         // Only adding a new item is blocked.
         if (!chain.Has(item) && item != filter && chain.Extra(filter) >= Tech.Capacity)
         {
-            UIRealtimeTip.Popup("Chain is full: research Distributor Item Chain for more (" + Tech.Capacity + "/" + 10 + ")", false, 0);
+            UIRealtimeTip.Popup("Chain is full: research Distributor Item Chain for more (" + Tech.Capacity + "/" + Tech.MaxLevel + ")", false, 0);
             return;
         }
         Apply(x => x.Toggle(item));

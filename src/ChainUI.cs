@@ -484,7 +484,7 @@ namespace DeliveryItemChain
             // typeButton1 and typeButton2 overwrite both.
             foreach (MonoBehaviour m in repl.GetComponentsInChildren<MonoBehaviour>(true))
                 if (m != null && m.GetType().Name == "UITabButton")
-                    dict[Traverse.Create(m).Field<int>("tabIndex").Value] = ((Component)m).gameObject;
+                    dict[Traverse.Create(m).Field<int>("tabIndex").Value] = m.gameObject;
             if (repl.typeButton1 != null) dict[1] = repl.typeButton1.gameObject;
             if (repl.typeButton2 != null) dict[2] = repl.typeButton2.gameObject;
             return dict;
@@ -499,8 +499,8 @@ namespace DeliveryItemChain
             GameHistoryData hist = GameMain.history;
             foreach (ItemProto p in LDB.items.dataArray)
             {
-                // Skips null entries, GridIndex below 1101, id 1099 and items not yet unlocked.
-                if (p == null || p.GridIndex < 1101 || p.ID == 1099 || !hist.ItemUnlocked(p.ID)) continue;
+                // Skips null entries, GridIndex below 1101, sand and items not yet unlocked.
+                if (p == null || p.GridIndex < 1101 || p.ID == Pairing.Sand || !hist.ItemUnlocked(p.ID)) continue;
                 // GridIndex 2305 goes to page 2, with row 3 and column 5.
                 int series = p.GridIndex / 1000;
                 List<ItemProto> list;
@@ -658,7 +658,7 @@ namespace DeliveryItemChain
             // adding any other item is refused once Extra reaches Tech.Capacity.
             if (!current.Has(item) && item != filter && current.Extra(filter) >= Tech.Capacity)
             {
-                UIRealtimeTip.Popup("Chain is full: research Distributor Item Chain for more (" + Tech.Capacity + "/" + 10 + ")", false, 0);
+                UIRealtimeTip.Popup("Chain is full: research Distributor Item Chain for more (" + Tech.Capacity + "/" + Tech.MaxLevel + ")", false, 0);
                 return;
             }
             Apply(x => x.Toggle(item));
@@ -757,10 +757,10 @@ namespace DeliveryItemChain
             labelTpl = active.label;
             // Summary is anchored top-right, 40 units in from the right edge and 58 down.
             summary = NewText(labelTpl, root, new Vector2(-40, -58), new Vector2(200, 24), TextAnchor.MiddleRight);
-            ((RectTransform)summary.rectTransform).pivot = ((RectTransform)summary.rectTransform).anchorMax = ((RectTransform)summary.rectTransform).anchorMin = new Vector2(1, 1);
+            summary.rectTransform.pivot = summary.rectTransform.anchorMax = summary.rectTransform.anchorMin = new Vector2(1, 1);
             // The hint is anchored bottom-left, 14 units up from the bottom edge.
             Text hint = NewText(labelTpl, root, new Vector2(Left, 14), new Vector2(600, 24), TextAnchor.MiddleLeft);
-            ((RectTransform)hint.rectTransform).pivot = ((RectTransform)hint.rectTransform).anchorMax = ((RectTransform)hint.rectTransform).anchorMin = new Vector2(0, 0);
+            hint.rectTransform.pivot = hint.rectTransform.anchorMax = hint.rectTransform.anchorMin = new Vector2(0, 0);
             hint.text = "Click an item to add or remove it. Box under an item: most this depot holds; empty = unlimited.";
             hint.fontSize = 12;
 

@@ -89,8 +89,8 @@ namespace DeliveryItemChain
             // storage legs: suppliers pair with receivers in both directions, the higher id defers
             for (int s = 1; s < cursor; s++)
             {
-                var cs = mine[s];
-                if (cs == null) continue;
+                var srcChain = mine[s];
+                if (srcChain == null) continue;
                 var src = pool[s];
                 if (src.storageMode == EStorageDeliveryMode.None) continue;
                 for (int r = 1; r < cursor; r++)
@@ -101,21 +101,21 @@ namespace DeliveryItemChain
                     // id, because both sides get their pairs in one pass; dispensers 3 and 7 are
                     // paired when s is 3 and skipped when s is 7.
                     if (mine[r] != null && r < s) continue;
-                    bool a = src.storageMode == EStorageDeliveryMode.Supply
+                    bool supplyToCollect = src.storageMode == EStorageDeliveryMode.Supply
                           && dst.storageMode == EStorageDeliveryMode.Collect;
-                    if (!a && !(src.storageMode == EStorageDeliveryMode.Collect
+                    if (!supplyToCollect && !(src.storageMode == EStorageDeliveryMode.Collect
                              && dst.storageMode == EStorageDeliveryMode.Supply)) continue;
-                    var md = mine[r];
+                    var dstChain = mine[r];
                     // The supplier always goes first in the pair, whichever side is the source.
-                    int sup = a ? s : r;
-                    int col = a ? r : s;
+                    int sup = supplyToCollect ? s : r;
+                    int col = supplyToCollect ? r : s;
                     // k = -1 stands for the source's filter, followed by its chain items; a chain
                     // item equal to the filter is skipped so it is not paired twice.
-                    for (int k = -1; k < cs.Items.Length; k++)
+                    for (int k = -1; k < srcChain.Items.Length; k++)
                     {
-                        int item = k < 0 ? src.filter : cs.Items[k];
+                        int item = k < 0 ? src.filter : srcChain.Items[k];
                         if (item <= 0 || item == Sand || (k >= 0 && item == src.filter)) continue;
-                        if (!Carries(dst, md, item)) continue;
+                        if (!Carries(dst, dstChain, item)) continue;
                         // When both filters are this item, the game already pairs them.
                         if (src.filter == item && dst.filter == item) continue; // the game's own pairs
                         Add(src, built[s], item, sup, col);

@@ -255,8 +255,8 @@ namespace DeliveryItemChain
             var l = Rotation.ChainOf(left);
             var r = Rotation.ChainOf(right);
             if (l == null && r == null) return;
-            var left1 = l != null ? l.Items : new[] { left.filter };
-            foreach (int item in left1)
+            var leftItems = l != null ? l.Items : new[] { left.filter };
+            foreach (int item in leftItems)
             {
                 if (item <= 0) continue; // 0 = none
                 if (right.filter == item || (r != null && r.Has(item))) { __result = true; return; }

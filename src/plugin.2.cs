@@ -324,7 +324,7 @@ namespace DeliveryItemChain
                 if (item != d.filter && item != 5003)
                     // An item's count is an int; the summed stock is clamped to fit.
                     __instance.resource.items[item] =
-                        (int)System.Math.Min((long)int.MaxValue, Pairing.Stock(d, item));
+                        (int)System.Math.Min(int.MaxValue, Pairing.Stock(d, item));
         }
 
         // ---- Multi Distributor: chain items count as matching filters ----------------------------
